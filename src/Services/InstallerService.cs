@@ -443,7 +443,7 @@ echo "OF_LAUNCHER_INSTALL_OK"
             var result = await ProcessRunner.RunAsync(
                 WslPath,
                 ["-d", targetDistro, "-u", "root", "--", "bash", "-s"],
-                input: script.ReplaceLineEndings("\n"),
+                standardInput: script.ReplaceLineEndings("\n"),
                 onLine: onLine,
                 cancellationToken: cancellationToken);
 
@@ -538,7 +538,7 @@ echo "OF_LAUNCHER_BLOCKMESH_OK"
             var result = await ProcessRunner.RunAsync(
                 WslPath,
                 ["-d", targetDistro, "--", "bash", "-s", "--", openFoamVersion],
-                input: script.ReplaceLineEndings("\n"),
+                standardInput: script.ReplaceLineEndings("\n"),
                 onLine: onLine,
                 cancellationToken: cancellationToken);
 
@@ -573,7 +573,7 @@ echo "OF_LAUNCHER_BLOCKMESH_OK"
             var result = await ProcessRunner.RunAsync(
                 WslPath,
                 ["-d", targetDistro, "-u", "root", "--", "bash", "-s"],
-                input: """
+                standardInput: """
 set -u
 . /etc/os-release
 CODENAME="${VERSION_CODENAME:-}"

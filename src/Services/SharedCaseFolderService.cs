@@ -77,7 +77,7 @@ public sealed class SharedCaseFolderService
             var result = await ProcessRunner.RunAsync(
                 WslPath,
                 ["-d", targetDistro, "--", "bash", "-s", "--", openFoamVersion],
-                stdinText: script.ReplaceLineEndings("\n"),
+                standardInput: script.ReplaceLineEndings("\n"),
                 cancellationToken: cancellationToken);
             if (!result.Success)
             {
@@ -234,8 +234,8 @@ public sealed class SharedCaseFolderService
             var result = await ProcessRunner.RunAsync(
                 WslPath,
                 ["-d", targetDistro, "--", "bash", "-s", "--", linuxPath, openFoamVersion],
-                stdinText: script.ReplaceLineEndings("\n"),
-                log: log,
+                standardInput: script.ReplaceLineEndings("\n"),
+                onLine: log,
                 cancellationToken: cancellationToken);
             // The marker is echoed only as the script's last step, so its absence means the script
             // stopped early even if the exit status looks fine.
