@@ -84,7 +84,9 @@ public sealed class WslConfigService
         var lines = new List<string>();
         if (File.Exists(_configPath))
         {
-            backupPath = $"{_configPath}.{DateTime.Now:yyyyMMdd-HHmmss}.bak";
+            // Milliseconds keep a second apply within the same second from replacing the first
+            // backup.
+            backupPath = $"{_configPath}.{DateTime.Now:yyyyMMdd-HHmmss-fff}.bak";
             File.Copy(_configPath, backupPath, overwrite: true);
             lines.AddRange(File.ReadAllLines(_configPath));
         }
