@@ -105,7 +105,7 @@ public sealed class OpenFoamCatalogService
                 .Where(target => target.Version.Length > 0 && wslNames.Contains("Ubuntu-" + target.Version))
                 .Select(target => (target.Version, target.Codename, "Ubuntu-" + target.Version))
                 .ToList();
-            log?.Invoke(LocalizationService.T("Ubuntu 目标发现：{0}。", string.Join(", ", targets.Select(target => $"{target.Item3} ({target.Codename})"))));
+            log?.Invoke(LocalizationService.T("Ubuntu 目标发现：{0}。", string.Join(", ", targets.Select(target => $"{target.DistroName} ({target.Codename})"))));
         }
         catch (Exception exception) when (!cancellationToken.IsCancellationRequested)
         {
