@@ -782,7 +782,7 @@ echo "OF_LAUNCHER_PARAVIEW_INSTALL_OK"
         }
     }
 
-    private static bool IsAdministrator()
+    internal static bool IsAdministrator()
     {
         using var identity = WindowsIdentity.GetCurrent();
         return new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator);
