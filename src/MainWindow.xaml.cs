@@ -52,6 +52,7 @@ public partial class MainWindow : Window
     private CancellationTokenSource? _ubuntuSetupMonitor;
     private bool _updatingCpuSlider;
     private bool _cpuConfirmed;
+    private bool _wslRestartFailed;
     private bool _updatingVersionSelection;
     private bool _sharedCaseInspectionInProgress;
     private bool _quickLaunchInspectionInProgress;
@@ -442,8 +443,9 @@ public partial class MainWindow : Window
             _snapshot = snapshot;
 
             // Resources count as confirmed the first time the snapshot shows all three .wslconfig
-            // limits. Refreshes never reset this. Only slider changes do.
-            if (HasConfiguredWslResources(_snapshot) && !_cpuConfirmed)
+            // limits, unless the last apply wrote them but could not restart WSL. Refreshes never
+            // reset this. Only slider changes and that failed restart do.
+            if (HasConfiguredWslResources(_snapshot) && !_cpuConfirmed && !_wslRestartFailed)
             {
                 _cpuConfirmed = true;
                 AppendLog(L("已检测到 WSL2 资源配置：CPU {0} 核、内存 {1} GB、Swap {2} GB。",
@@ -912,7 +914,7 @@ public partial class MainWindow : Window
         var headline = analysis.Severity == CompatibilitySeverity.Blocking
             ? L("不兼容")
             : L("兼容");
-        var detail = string.Empty;
+        var detail = string.Join("\n", analysis.Details.Select(item => L(item)));
         var status = analysis.Severity switch
         {
             CompatibilitySeverity.Compatible => StatusKind.Success,
@@ -2637,9 +2639,11 @@ public partial class MainWindow : Window
                 ? L("已更新 .wslconfig。")
                 : L("已更新 .wslconfig，原文件备份到：{0}", backup));
             // The file has already been written at this point. If the WSL shutdown fails, the step
-            // stays unconfirmed, so the user applies it again.
+            // stays unconfirmed, also through the refresh below, so the user applies it again.
+            _wslRestartFailed = !shutdown.Success;
             if (!shutdown.Success)
             {
+                _cpuConfirmed = false;
                 ShowError(L("资源配置已写入，但 WSL 重启失败"), shutdown.CombinedOutput);
             }
             else

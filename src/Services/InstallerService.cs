@@ -199,9 +199,9 @@ public sealed class InstallerService
         // doubling it. For example, C:\a'b.msi becomes 'C:\a''b.msi'.
         var escapedPath = filePath.Replace("'", "''", StringComparison.Ordinal);
         // PSModulePath is narrowed to the System32 module folder so that Import-Module loads the
-        // built-in security module. Any status other than Valid exits 1. The printed status then
-        // ends up in the failure detail.
-        var command = $"$env:PSModulePath = Join-Path $env:SystemRoot 'System32\\WindowsPowerShell\\v1.0\\Modules'; Import-Module Microsoft.PowerShell.Security -ErrorAction Stop; $signature = Get-AuthenticodeSignature -LiteralPath '{escapedPath}'; Write-Output $signature.Status; if ($signature.Status -ne 'Valid') {{ exit 1 }}";
+        // built-in security module. Any status other than Valid, or a signer other than Microsoft
+        // Corporation, exits 1. The printed status and signer then end up in the failure detail.
+        var command = $"$env:PSModulePath = Join-Path $env:SystemRoot 'System32\\WindowsPowerShell\\v1.0\\Modules'; Import-Module Microsoft.PowerShell.Security -ErrorAction Stop; $signature = Get-AuthenticodeSignature -LiteralPath '{escapedPath}'; Write-Output $signature.Status $signature.SignerCertificate.Subject; if ($signature.Status -ne 'Valid' -or $signature.SignerCertificate.Subject -notmatch '(^|, )O=Microsoft Corporation(,|$)') {{ exit 1 }}";
         var result = await ProcessRunner.RunAsync(
             PowerShellPath,
             ["-NoProfile", "-NonInteractive", "-ExecutionPolicy", "Bypass", "-Command", command],

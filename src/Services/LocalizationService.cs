@@ -622,11 +622,10 @@ public static class LocalizationService
         ["[OFLauncher] 清华镜像安装未完成，回退发行版默认源继续..."] = "[OFLauncher] The Tsinghua mirror installation did not complete; continuing with the distribution's default sources..."
     };
     /// <summary>
-    /// Matches only bare placeholders made of digits in braces, such as {0} or {12}. A placeholder
-    /// with an alignment or format suffix, such as {1:0.#}, is not captured by this pattern and
-    /// stays part of the surrounding literal text.
+    /// Matches placeholders made of digits in braces, such as {0} or {12}, with any alignment or
+    /// format suffix, such as {1:0.#}. The group holds the index alone.
     /// </summary>
-    private static readonly Regex PlaceholderPattern = new("\\{(\\d+)\\}", RegexOptions.CultureInvariant);
+    private static readonly Regex PlaceholderPattern = new("\\{(\\d+)(?:[,:][^}]*)?\\}", RegexOptions.CultureInvariant);
 
     /// <summary>
     /// A compiled form of one dictionary entry for one direction. Pattern is the source template

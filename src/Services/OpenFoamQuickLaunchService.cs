@@ -227,9 +227,9 @@ done
                 .OrderBy(pair => pair.Key, StringComparer.Ordinal)
                 .Select(pair => $"alias_names[\"{pair.Key}\"]=\"{pair.Value}\""));
         // With $$ only {{...}} interpolates, so bash's ${...} passes through unchanged. The EXIT
-        // trap restores the backup on any exit until restore_on_error is cleared after the last
-        // check. Exit codes are 5 for no install, 8 for a missing alias, 7 for unreadable user
-        // dirs, and 6 for a failed check. cat > rewrites .bashrc in place rather than replacing
+        // trap removes the temporary files, and restores the backup on any exit until
+        // restore_on_error is cleared after the last check. Exit codes are 5 for no install, 8 for
+        // a missing alias, 7 for unreadable user dirs, and 6 for a failed check. cat > rewrites .bashrc in place rather than replacing
         // the file.
         var script = $$"""
 set -euo pipefail
@@ -256,7 +256,7 @@ fi
 backup="$bashrc.of-launcher.bak.$(date +%Y%m%d%H%M%S)"
 cp "$bashrc" "$backup"
 restore_on_error=1
-trap 'if [ "${restore_on_error:-0}" = "1" ]; then cp "$backup" "$bashrc" 2>/dev/null || true; echo "[OFLauncher] 操作失败，已恢复 .bashrc。" >&2; fi' EXIT
+trap 'rm -f "${stripped:-}" "${block:-}"; if [ "${restore_on_error:-0}" = "1" ]; then cp "$backup" "$bashrc" 2>/dev/null || true; echo "[OFLauncher] 操作失败，已恢复 .bashrc。" >&2; fi' EXIT
 echo "[OFLauncher] 已备份 .bashrc：$backup"
 
 stripped="$bashrc.of-launcher.$$"
@@ -308,8 +308,8 @@ for version in "${versions[@]}"; do
   alias_name="${alias_names[$version]}"
   alias_line=$(printf 'alias %s="source /usr/lib/openfoam/openfoam%s/etc/bashrc"' "$alias_name" "$version")
   cmd=$(printf '%s\n' "shopt -s expand_aliases" "$alias_line" "eval ${alias_name}" "foamVersion")
-  actual="$(bash --noprofile --norc -ic "$cmd" 2>&1 | tail -n 1)"
-  normalized="$(printf '%s' "$actual" | grep -oE '[0-9]{4}' | tail -n 1)"
+  actual="$(bash --noprofile --norc -ic "$cmd" 2>&1 | tail -n 1 || true)"
+  normalized="$(printf '%s' "$actual" | grep -oE '[0-9]{4}' | tail -n 1 || true)"
   if [ "$normalized" != "$version" ]; then
     echo "[OFLauncher] 验证失败：${alias_name} 的 foamVersion 输出为 ${actual:-空}" >&2
     exit 6
