@@ -229,8 +229,8 @@ done
         // With $$ only {{...}} interpolates, so bash's ${...} passes through unchanged. The EXIT
         // trap removes the temporary files, and restores the backup on any exit until
         // restore_on_error is cleared after the last check. Exit codes are 5 for no install, 8 for
-        // a missing alias, 7 for unreadable user dirs, and 6 for a failed check. cat > rewrites .bashrc in place rather than replacing
-        // the file.
+        // a missing alias, 7 for unreadable user dirs, and 6 for a failed check. cat > rewrites
+        // .bashrc in place rather than replacing the file.
         var script = $$"""
 set -euo pipefail
 bashrc="$HOME/.bashrc"
