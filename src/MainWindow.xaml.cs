@@ -1850,7 +1850,7 @@ public partial class MainWindow : Window
             case LauncherAction.OpenParaView:
                 // Without a snapshot, a fixed distro name is passed instead of the selected one.
                 _installer.OpenParaView(
-                    _snapshot?.TargetDistro ?? "Ubuntu-24.04");
+                    _snapshot?.TargetDistro ?? ProductInfo.DefaultTargetDistro);
                 AppendLog(L("已请求打开 ParaView。"));
                 break;
             case LauncherAction.OpenWslDocs:
@@ -2087,11 +2087,10 @@ public partial class MainWindow : Window
     {
         AppendLog(L("优先使用 CFDEM 国内镜像安装 OpenFOAM v{0}…",
             release.Version));
-        const string cfdemRepository = "https://dl.cfdem.cn/deb";
         var dualSourceResult = await _installer.InstallEsiOpenFoamAsync(
             package.WslDistroName,
             release.Version,
-            cfdemRepository,
+            ProductInfo.CfdemEsiRepositoryUrl,
             AppendLog,
             cancellationToken);
         if (dualSourceResult.Success)

@@ -337,7 +337,7 @@ public sealed class InstallerService
     {
         var packageName = $"openfoam{openFoamVersion}-default";
         var repository = string.IsNullOrWhiteSpace(repositoryUrl)
-            ? "https://dl.openfoam.com/repos/deb"
+            ? ProductInfo.EsiRepositoryUrl
             : repositoryUrl.TrimEnd('/');
         // Both values are spliced into a bash script run as root, so they must pass these
         // character whitelists. A null version becomes empty, and the + quantifier makes empty
@@ -720,12 +720,12 @@ echo "OF_LAUNCHER_PARAVIEW_INSTALL_OK"
 
     public void OpenWslHelp()
     {
-        ProcessRunner.OpenUrl("https://learn.microsoft.com/windows/wsl/install");
+        ProcessRunner.OpenUrl(ProductInfo.WslHelpUrl);
     }
 
     public void OpenEsiInstallHelp()
     {
-        ProcessRunner.OpenUrl("https://www.openfoam.com/");
+        ProcessRunner.OpenUrl(ProductInfo.EsiInstallUrl);
     }
 
     /// <summary>
