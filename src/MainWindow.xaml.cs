@@ -1341,7 +1341,7 @@ public partial class MainWindow : Window
             SetStatus(L("Windows ↔ $FOAM_RUN 已就绪"),
                 L("Windows：{0}\nWSL：{1}\n实际路径：{2}\n示例算例：{3}",
                     windowsPath,
-                    "$FOAM_RUN",
+                    SharedCaseFolderService.LinuxRunDisplayPath,
                     _sharedCaseFolderStatus.LinuxPath,
                     _sharedCaseFolderStatus.SampleCaseExists
                         ? L("cavity 可用")
@@ -1625,7 +1625,7 @@ public partial class MainWindow : Window
         var optionalFolderSummary = _sharedCaseFolderStatus?.IsConfigured == true
             ? L("共享目录：{0} → {1}",
                 _sharedCaseFolderStatus.WindowsPath,
-                "$FOAM_RUN")
+                SharedCaseFolderService.LinuxRunDisplayPath)
             : L("共享目录：未配置（可选）");
         var optionalLaunchSummary = _quickLaunchInfo?.IsConfigured == true
             ? L("快速启动：{0}；用户目录：{1}",
@@ -2154,7 +2154,7 @@ public partial class MainWindow : Window
         ClearOpenFoamValidation();
         if (!Confirm(L("创建共享算例目录"),
                 L("将在 Windows 创建：\n{0}\n\n并把当前版本的 WSL 运行目录指向它：\n{1}\n\n同时复制 OpenFOAM 教程算例 cavity。如果 run 已存在且非空，将停止操作以保护已有算例。是否继续？",
-                    windowsPath, "$FOAM_RUN")))
+                    windowsPath, SharedCaseFolderService.LinuxRunDisplayPath)))
         {
             return;
         }
@@ -2210,7 +2210,7 @@ public partial class MainWindow : Window
                 {
                     IsConfigured = true,
                     WindowsPath = Path.GetFullPath(windowsPath),
-                    LinuxPath = "$FOAM_RUN",
+                    LinuxPath = SharedCaseFolderService.LinuxRunDisplayPath,
                     SampleCaseExists = true
                 };
             }
