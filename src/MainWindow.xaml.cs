@@ -2087,17 +2087,17 @@ public partial class MainWindow : Window
     {
         AppendLog(L("优先使用 CFDEM 国内镜像安装 OpenFOAM v{0}…",
             release.Version));
-        var dualSourceResult = await _installer.InstallEsiOpenFoamAsync(
+        var cfdemResult = await _installer.InstallEsiOpenFoamAsync(
             package.WslDistroName,
             release.Version,
             ProductInfo.CfdemEsiRepositoryUrl,
             AppendLog,
             cancellationToken);
-        if (dualSourceResult.Success)
-            return dualSourceResult;
+        if (cfdemResult.Success)
+            return cfdemResult;
 
         AppendLog(L("CFDEM 国内镜像安装失败，尝试 ESI 官方源：{0}",
-            dualSourceResult.Message));
+            cfdemResult.Message));
         var officialResult = await _installer.InstallEsiOpenFoamAsync(
             package.WslDistroName,
             release.Version,
