@@ -19,9 +19,9 @@ public sealed class InstallerService
     /// same-named program elsewhere on PATH is never picked up. msiexec.exe below is the one
     /// exception and is called by bare name.
     /// </summary>
-    private static readonly string WslPath = System.IO.Path.Combine(Environment.SystemDirectory, "wsl.exe");
-    private static readonly string DismPath = System.IO.Path.Combine(Environment.SystemDirectory, "dism.exe");
-    private static readonly string PowerShellPath = System.IO.Path.Combine(Environment.SystemDirectory, "WindowsPowerShell", "v1.0", "powershell.exe");
+    private static readonly string WslPath = Path.Combine(Environment.SystemDirectory, "wsl.exe");
+    private static readonly string DismPath = Path.Combine(Environment.SystemDirectory, "dism.exe");
+    private static readonly string PowerShellPath = Path.Combine(Environment.SystemDirectory, "WindowsPowerShell", "v1.0", "powershell.exe");
 
     public async Task<OperationResult> EnableWslAsync(Action<string>? onLine = null, CancellationToken cancellationToken = default)
     {

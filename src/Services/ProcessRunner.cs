@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Text;
+using OFLauncher.App.Models;
 
 namespace OFLauncher.App.Services;
 
@@ -10,7 +11,7 @@ public static class ProcessRunner
     /// reader threads, so onLine may be called from two threads and stdout and stderr lines
     /// interleave.
     /// </summary>
-    public static async Task<OFLauncher.App.Models.ProcessResult> RunAsync(
+    public static async Task<ProcessResult> RunAsync(
         string fileName,
         IEnumerable<string> arguments,
         string? workingDirectory = null,
@@ -81,7 +82,7 @@ public static class ProcessRunner
             {
                 // Exit code -1 with the message in standard error stands for a process that never
                 // started.
-                return new OFLauncher.App.Models.ProcessResult(-1, string.Empty, LocalizationService.T("无法启动进程：{0}", fileName));
+                return new ProcessResult(-1, string.Empty, LocalizationService.T("无法启动进程：{0}", fileName));
             }
 
             process.BeginOutputReadLine();
@@ -109,7 +110,7 @@ public static class ProcessRunner
                 standardError = stderr.ToString().Trim();
             }
 
-            return new OFLauncher.App.Models.ProcessResult(
+            return new ProcessResult(
                 process.ExitCode,
                 standardOutput,
                 standardError);
