@@ -898,7 +898,6 @@ public partial class MainWindow : Window
 
     private void ShowVersionStep()
     {
-        var snapshot = _snapshot!;
         VersionPanel.Visibility = Visibility.Visible;
         if (_selectedRelease is null || _selectedPackage is null ||
             _conflictAnalysis is null)
@@ -2971,7 +2970,7 @@ public partial class MainWindow : Window
         // thread, which keeps entries in call order.
         if (!Dispatcher.CheckAccess())
         {
-            Dispatcher.Invoke(new Action(() => AppendLog(message)));
+            Dispatcher.Invoke(() => AppendLog(message));
             return;
         }
 
